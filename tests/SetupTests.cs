@@ -91,8 +91,7 @@ public sealed class SetupTests : IDisposable {
   }
 
   [Fact] public void RefusesALinkedInstallFolder() {
-    string real = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-    Directory.CreateDirectory(Path.GetDirectoryName(Setup.InstallDir));
+    string real = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Setup.InstallDir), "Elsewhere")).FullName;
     using (Process ln = Process.Start("ln", "-s " + real + " " + Setup.InstallDir)) ln.WaitForExit();
     try {
       Assert.Contains("is a link", Assert.Throws<IOException>(() => Setup.Install(true)).Message);
