@@ -9,7 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Security.Principal;
 using Microsoft.Win32;
-using IO = System.IO;
 
 internal static class Setup {
   internal static readonly string InstallDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "PulseTweaks");
@@ -64,7 +63,7 @@ internal static class Setup {
   /// target is never left half written. The finally block deletes the staged file only if the swap
   /// never consumed it.
   /// </summary>
-  private static void WritePayloadAtomic(string target, byte[] bytes) { string staged = target + ".stage-" + Guid.NewGuid().ToString("N"); try { using (IO.FileStream s = new IO.FileStream(staged, IO.FileMode.CreateNew, IO.FileAccess.Write, IO.FileShare.None)) { s.Write(bytes, 0, bytes.Length); s.Flush(true); } if (File.Exists(target)) File.Replace(staged, target, null); else File.Move(staged, target); } finally { if (File.Exists(staged)) File.Delete(staged); } }
+  private static void WritePayloadAtomic(string target, byte[] bytes) { string staged = target + ".stage-" + Guid.NewGuid().ToString("N"); try { using (FileStream s = new FileStream(staged, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { s.Write(bytes, 0, bytes.Length); s.Flush(true); } if (File.Exists(target)) File.Replace(staged, target, null); else File.Move(staged, target); } finally { if (File.Exists(staged)) File.Delete(staged); } }
   /// <summary>
   /// An existing shortcut with this name is only accepted when it already points at AppPath, so a
   /// user's unrelated shortcut is never overwritten. COM objects are released in finally even when
